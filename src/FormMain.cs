@@ -334,7 +334,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 return Path.Combine(downloadPath, dh[dh.Length - 1]);
             }).ToArray();
             if (!checkAllFilesExist(bins1)) {
-                alert(Resources.Resources.Alert);
+                alert(Properties.Resources.Alert);
                 return;
             }
 

@@ -46,5 +46,14 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Properties {
                 resourceCulture = value;
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 固件文件不完整，请先下载固件！.
+        /// </summary>
+        internal static string Alert {
+            get {
+                return ResourceManager.GetString("Alert", resourceCulture);
+            }
+        }
     }
 }
