@@ -141,7 +141,6 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 {
                     lblStatus.Text = string.Concat("错误: ", ex.Message);
 
-                    completedFiles++;
                     lblCompletedFiles.Text = string.Format("已完成: {0}", completedFiles);
                 }
             }
@@ -240,6 +239,11 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                                     Url = url
                                 });
                             }
+                        }
+                        else {
+                            downloadQueue.Add(new DownloadItem {
+                                Url = url
+                            });
                         }
                     }
                 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -12,9 +11,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
         public void MainWindowOpensWithShippedConfig()
         {
             string title = null;
-            List<string> messages = null;
-            Ui.Run(() => {
-                messages = Ui.AnswerMessageBoxes();
+            var messages = Ui.Run(() => {
                 var timer = new Timer { Interval = 200 };
                 timer.Tick += (s, e) => {
                     var form = Application.OpenForms.OfType<FormMain>().FirstOrDefault();
@@ -38,11 +35,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
             var cfg = Path.Combine(Ui.Dir, "config.json");
             File.Move(cfg, cfg + ".bak");
             try {
-                List<string> messages = null;
-                Ui.Run(() => {
-                    messages = Ui.AnswerMessageBoxes();
-                    new FormMain().Dispose();
-                });
+                var messages = Ui.Run(() => new FormMain().Dispose());
                 Assert.Equal(new[] { "程序目录下面似乎没有一个叫 config.json 的配置文件哦！" }, messages);
             }
             finally {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -18,18 +19,51 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
     {
         public static string Dir => AppDomain.CurrentDomain.BaseDirectory;
 
-        public static void Run(Action body)
+        private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+
+        /// <summary>
+        /// One UI thread serves every test: Mono posts each await's continuation to the thread that
+        /// made the first WindowsFormsSynchronizationContext.
+        /// </summary>
+        static Ui()
         {
-            Exception error = null;
             var thread = new Thread(() => {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(); } catch (Exception ex) { error = ex; }
+                foreach (var action in work.GetConsumingEnumerable())
+                    action();
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
+        }
+
+        /// <summary>
+        /// Runs body on the UI thread, pressing the button of each message box that opens meanwhile,
+        /// and returns their texts.
+        /// </summary>
+        public static List<string> Run(Action body)
+        {
+            var messages = new List<string>();
+            Exception error = null;
+            using (var done = new ManualResetEventSlim()) {
+                work.Add(() => {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 100 }) {
+                        timer.Tick += (s, e) => {
+                            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) {
+                                messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                                box.Controls.OfType<Button>().First().PerformClick();
+                            }
+                        };
+                        timer.Start();
+                        try { body(); } catch (Exception ex) { error = ex; }
+                    }
+                    done.Set();
+                });
+                done.Wait();
+            }
             if (error != null)
                 throw new Exception("UI thread failed", error);
+            return messages;
         }
 
         public static bool PumpUntil(Func<bool> done, int seconds = 30)
@@ -40,23 +74,6 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
                 Thread.Sleep(10);
             }
             return done();
-        }
-
-        /// <summary>
-        /// Collects the text of each message box that opens on this thread and presses its button.
-        /// </summary>
-        public static List<string> AnswerMessageBoxes()
-        {
-            var messages = new List<string>();
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) {
-                    messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                    box.Controls.OfType<Button>().First().PerformClick();
-                }
-            };
-            timer.Start();
-            return messages;
         }
 
         public static T Control<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
