@@ -388,7 +388,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
                     conns.Add(com);
 
-                    var x = "本次烧录COM" + com;
+                    var x = "本次烧录" + com;
                     this.BeginInvoke(new dlg_addLog(addLog), x);
                     
                     var debuglog = string.Empty;

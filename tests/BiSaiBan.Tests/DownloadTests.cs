@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
@@ -7,8 +8,8 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
 {
     public class DownloadTests : IClassFixture<FirmwareServer>
     {
-        private static readonly string[] Images = { "bootloader.bin", "partitions.bin", "firmware.bin" };
-        private static readonly string Firmware = Path.Combine(Ui.Dir, "Esp32Firmware");
+        internal static readonly string[] Images = { "bootloader.bin", "partitions.bin", "firmware.bin" };
+        internal static readonly string Firmware = Path.Combine(Ui.Dir, "Esp32Firmware");
         private readonly FirmwareServer server;
 
         public DownloadTests(FirmwareServer server)
@@ -20,12 +21,13 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
 
         /// <summary>
         /// Clicks Download in a new main window, lets <paramref name="during"/> act on it, and returns
-        /// the window's labels once the download has ended.
+        /// the window's labels once the download has ended, after <paramref name="after"/> has used the
+        /// window with the message boxes seen so far.
         /// </summary>
-        private static Dictionary<string, string> Download(System.Action<FormMain> during = null)
+        internal static Dictionary<string, string> Download(Action<FormMain> during = null, Action<FormMain, List<string>> after = null)
         {
             var seen = new Dictionary<string, string>();
-            var messages = Ui.Run(() => {
+            var messages = Ui.Run(shown => {
                 using (var form = new FormMain()) {
                     form.Show();
                     during?.Invoke(form);
@@ -35,6 +37,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
                     foreach (var name in new[] { "lblStatus", "lblTotalFiles", "lblCompletedFiles", "lblTotalSize" })
                         seen[name] = Ui.Control<Label>(form, name).Text;
                     seen["toolbar"] = Ui.Control<ToolStrip>(form, "toolStripToolbar").Enabled.ToString();
+                    after?.Invoke(form, shown);
                 }
             });
             seen["messages"] = string.Join("|", messages);

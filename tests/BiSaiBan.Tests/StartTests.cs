@@ -11,7 +11,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
         public void MainWindowOpensWithShippedConfig()
         {
             string title = null;
-            var messages = Ui.Run(() => {
+            var messages = Ui.Run(_ => {
                 var timer = new Timer { Interval = 200 };
                 timer.Tick += (s, e) => {
                     var form = Application.OpenForms.OfType<FormMain>().FirstOrDefault();
@@ -35,7 +35,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
             var cfg = Path.Combine(Ui.Dir, "config.json");
             File.Move(cfg, cfg + ".bak");
             try {
-                var messages = Ui.Run(() => new FormMain().Dispose());
+                var messages = Ui.Run(_ => new FormMain().Dispose());
                 Assert.Equal(new[] { "程序目录下面似乎没有一个叫 config.json 的配置文件哦！" }, messages);
             }
             finally {

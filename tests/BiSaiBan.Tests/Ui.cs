@@ -37,10 +37,10 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
         }
 
         /// <summary>
-        /// Runs body on the UI thread, pressing the button of each message box that opens meanwhile,
-        /// and returns their texts.
+        /// Runs body on the UI thread, pressing the button of each message box that opens meanwhile;
+        /// body and the caller see their texts.
         /// </summary>
-        public static List<string> Run(Action body)
+        public static List<string> Run(Action<List<string>> body)
         {
             var messages = new List<string>();
             Exception error = null;
@@ -55,7 +55,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
                             }
                         };
                         timer.Start();
-                        try { body(); } catch (Exception ex) { error = ex; }
+                        try { body(messages); } catch (Exception ex) { error = ex; }
                     }
                     done.Set();
                 });
