@@ -158,7 +158,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
         {
             var fileName = Path.GetFileName(new Uri(url).AbsolutePath);
             if (string.IsNullOrEmpty(fileName) || fileName == "/")
-                fileName = string.Format("{0}.bin", DateTime.Now);
+                fileName = string.Format("{0:yyyyMMddHHmmss}.bin", DateTime.Now);
 
             var filePath = Path.Combine(downloadPath, fileName);
 
@@ -170,31 +170,37 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 response.EnsureSuccessStatusCode();
                 var totalBytes = response.Content.Headers.ContentLength;
 
-                using (var httpStream = await response.Content.ReadAsStreamAsync())
-                using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write)) {
-                    var buffer = new byte[8192];
-                    int bytesRead;
-                    long fileDownloaded = 0;
-                    var lastProgressUpdate = DateTime.Now;
+                try {
+                    using (var httpStream = await response.Content.ReadAsStreamAsync())
+                    using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write)) {
+                        var buffer = new byte[8192];
+                        int bytesRead;
+                        long fileDownloaded = 0;
+                        var lastProgressUpdate = DateTime.Now;
 
-                    while ((bytesRead = await httpStream.ReadAsync(buffer, 0, buffer.Length)) > 0) {
-                        if (cancelRequested)
-                            throw new OperationCanceledException();
+                        while ((bytesRead = await httpStream.ReadAsync(buffer, 0, buffer.Length)) > 0) {
+                            if (cancelRequested)
+                                throw new OperationCanceledException();
 
-                        await fileStream.WriteAsync(buffer, 0, bytesRead);
-                        fileDownloaded += bytesRead;
-                        downloadedBytes += bytesRead;
+                            await fileStream.WriteAsync(buffer, 0, bytesRead);
+                            fileDownloaded += bytesRead;
+                            downloadedBytes += bytesRead;
 
-                        var elapsed = DateTime.Now - lastProgressUpdate;
-                        if (elapsed.TotalMilliseconds >= 100) {
-                            updateTotalProgress();
-                            updateCurrentFileProgress(fileName, fileDownloaded, totalBytes);
-                            lastProgressUpdate = DateTime.Now;
+                            var elapsed = DateTime.Now - lastProgressUpdate;
+                            if (elapsed.TotalMilliseconds >= 100) {
+                                updateTotalProgress();
+                                updateCurrentFileProgress(fileName, fileDownloaded, totalBytes);
+                                lastProgressUpdate = DateTime.Now;
+                            }
                         }
-                    }
 
-                    updateTotalProgress();
-                    updateCurrentFileProgress(fileName, fileDownloaded, totalBytes);
+                        updateTotalProgress();
+                        updateCurrentFileProgress(fileName, fileDownloaded, totalBytes);
+                    }
+                }
+                catch {
+                    File.Delete(filePath);
+                    throw;
                 }
             }
         }
@@ -271,12 +277,12 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 }
                 else {
                     MessageBox.Show("程序目录下面似乎没有一个叫 config.json 的配置文件哦！", "程序发生错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    Close();
+                    Load += (sender, e) => Close();
                 }
             }
             catch (Exception ex) {
                 MessageBox.Show("程序遇到了点问题 - " + ex.Message, "程序发生错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Close();
+                Load += (sender, e) => Close();
             }
         }
 
@@ -298,7 +304,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             coms.Clear();
             var query = ConfigurationManager.AppSettings["QueryString"].ToString();
 
-            using (var searcher = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort", query)) {
+            using (var searcher = new ManagementObjectSearcher(query)) {
                 foreach (ManagementObject item in searcher.Get()) {
                     var regex = "COM\\d+";
                     var devicename = item["Caption"].ToString();
@@ -376,17 +382,21 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
             var _maxBurningLimit = 1;
             var conns = new List<string>();
+            var running = coms1.Count;
             
             while (coms1.Count != 0) {
                 var com = coms1.Dequeue();
                 
                 var t = new Thread(delegate() {
                     while (true) {
-                        if (conns.Count() < _maxBurningLimit)
-                            break;
+                        lock (conns) {
+                            if (conns.Count() < _maxBurningLimit) {
+                                conns.Add(com);
+                                break;
+                            }
+                        }
+                        Thread.Sleep(100);
                     }
-
-                    conns.Add(com);
 
                     var x = "本次烧录" + com;
                     this.BeginInvoke(new dlg_addLog(addLog), x);
@@ -394,9 +404,10 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     var debuglog = string.Empty;
                     burnEsptool(workdir, pythonPath, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALRORA_MINI_COMMON.bin"), board, com, baudrate, isEraseFlash, isBurn, flashmode, flashfrequency, flashsize, bins2, keywordError, keywordSuccess, logbasepath, ref debuglog, maxRetryCount);
 
-                    conns.RemoveAll((i) => { return i.Equals(com); });
+                    lock (conns)
+                        conns.RemoveAll((i) => { return i.Equals(com); });
 
-                    if (threads.Count(th => th.IsAlive).Equals(1)) {
+                    if (Interlocked.Decrement(ref running).Equals(0)) {
                         this.BeginInvoke(new dlg_setProcessing(setProcessing), false);
                         this.BeginInvoke(new dlg_alert(alert), "烧录完成");
                     }
@@ -544,14 +555,18 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 processStartInfo.RedirectStandardOutput = true;
 
                 var sb = new StringBuilder();
-                var process1 = Process.Start(processStartInfo);
+                using (var process1 = Process.Start(processStartInfo)) {
+                    process1.OutputDataReceived += ((sender, args) => {
+                        lock (sb) sb.AppendLine(args.Data);
+                    });
+                    process1.ErrorDataReceived += ((sender, args) => {
+                        lock (sb) sb.AppendLine(args.Data);
+                    });
 
-                process1.OutputDataReceived += ((sender, args) => {
-                    sb.AppendLine(args.Data);
-                });
-
-                process1.BeginOutputReadLine();
-                process1.WaitForExit();
+                    process1.BeginOutputReadLine();
+                    process1.BeginErrorReadLine();
+                    process1.WaitForExit();
+                }
 
                 output += sb.ToString();
 

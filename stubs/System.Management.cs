@@ -13,7 +13,7 @@ namespace System.Management
     {
         private readonly string queryString;
 
-        public ManagementObjectSearcher(string scope, string queryString)
+        public ManagementObjectSearcher(string queryString)
         {
             this.queryString = queryString;
         }

@@ -70,7 +70,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
             Assert.Equal("下载已取消", seen["lblStatus"]);
             Assert.Equal("已完成: 0", seen["lblCompletedFiles"]);
             Assert.Equal("False", seen["toolbar"]);
-            Assert.Equal(0, new FileInfo(Path.Combine(Firmware, Images[0])).Length);
+            Assert.False(File.Exists(Path.Combine(Firmware, Images[0])));
             Assert.False(File.Exists(Path.Combine(Firmware, Images[1])));
         }
 
