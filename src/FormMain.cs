@@ -168,7 +168,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
             using (var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {
                 response.EnsureSuccessStatusCode();
-                var totalBytes = response.Content.Headers.ContentLength;
+                var contentLength = response.Content.Headers.ContentLength;
 
                 try {
                     using (var httpStream = await response.Content.ReadAsStreamAsync())
@@ -189,13 +189,13 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                             var elapsed = DateTime.Now - lastProgressUpdate;
                             if (elapsed.TotalMilliseconds >= 100) {
                                 updateTotalProgress();
-                                updateCurrentFileProgress(fileName, fileDownloaded, totalBytes);
+                                updateCurrentFileProgress(fileName, fileDownloaded, contentLength);
                                 lastProgressUpdate = DateTime.Now;
                             }
                         }
 
                         updateTotalProgress();
-                        updateCurrentFileProgress(fileName, fileDownloaded, totalBytes);
+                        updateCurrentFileProgress(fileName, fileDownloaded, contentLength);
                     }
                 }
                 catch {
@@ -271,9 +271,9 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 var cfgFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
 
                 if (File.Exists(cfgFile)) {
-                    var cfgBytes = File.ReadAllText(cfgFile);
+                    var json = File.ReadAllText(cfgFile);
 
-                    config = JsonConvert.DeserializeObject<Esp32FirmwareInfo>(cfgBytes);
+                    config = JsonConvert.DeserializeObject<Esp32FirmwareInfo>(json);
                 }
                 else {
                     MessageBox.Show("程序目录下面似乎没有一个叫 config.json 的配置文件哦！", "程序发生错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -338,12 +338,12 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
         private void toolStripButtonEsp32Start_Click(object sender, EventArgs e)
         {
-            var bins1 = config.Details.Select<Esp32FirmwareInfo.Detail, string>((d) => {
-                var dh = d.DownloadPath.Split('/');
+            var binPaths = config.Details.Select<Esp32FirmwareInfo.Detail, string>((d) => {
+                var segments = d.DownloadPath.Split('/');
 
-                return Path.Combine(downloadPath, dh[dh.Length - 1]);
+                return Path.Combine(downloadPath, segments[segments.Length - 1]);
             }).ToArray();
-            if (!checkAllFilesExist(bins1)) {
+            if (!checkAllFilesExist(binPaths)) {
                 alert(Properties.Resources.Alert);
                 return;
             }
@@ -354,10 +354,10 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 return;
             }
 
-            var bins2 = config.Details.Select(d =>
+            var bins = config.Details.Select(d =>
             {
-                var dh = d.DownloadPath.Split('/');
-                var bin = Path.Combine(downloadPath, dh[dh.Length - 1]);
+                var segments = d.DownloadPath.Split('/');
+                var bin = Path.Combine(downloadPath, segments[segments.Length - 1]);
                 return new KeyValuePair<int, string>(d.Address, bin);
             }).ToList();
             
@@ -365,7 +365,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             
             var workdir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "esptool");
             var pythonPath = ConfigurationManager.AppSettings["PythonPath"].ToString();
-            var board = "esp32";
+            var chip = "esp32";
             var baudrate = config.Baudrate;
             var isEraseFlash = config.IsEraseFlash;
             var isBurn = config.IsBurn;
@@ -373,24 +373,24 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             var flashfrequency = config.FlashFrequency;
             var flashsize = config.FlashSize;
 
-            var coms1 = new Queue<string>(coms.ToArray());
+            var pendingComs = new Queue<string>(coms.ToArray());
             var maxRetryCount = uint.Parse(ConfigurationManager.AppSettings["MaxRetryCount"].ToString());
             
             var keywordError = ConfigurationManager.AppSettings["KeywordError"].ToString();
             var keywordSuccess = ConfigurationManager.AppSettings["KeywordSuccess"].ToString();
             var logbasepath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
-            var _maxBurningLimit = 1;
+            var maxBurningLimit = 1;
             var conns = new List<string>();
-            var running = coms1.Count;
+            var running = pendingComs.Count;
             
-            while (coms1.Count != 0) {
-                var com = coms1.Dequeue();
+            while (pendingComs.Count != 0) {
+                var com = pendingComs.Dequeue();
                 
                 var t = new Thread(delegate() {
                     while (true) {
                         lock (conns) {
-                            if (conns.Count() < _maxBurningLimit) {
+                            if (conns.Count() < maxBurningLimit) {
                                 conns.Add(com);
                                 break;
                             }
@@ -398,11 +398,11 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                         Thread.Sleep(100);
                     }
 
-                    var x = "本次烧录" + com;
-                    this.BeginInvoke(new dlg_addLog(addLog), x);
+                    var message = "本次烧录" + com;
+                    this.BeginInvoke(new dlg_addLog(addLog), message);
                     
                     var debuglog = string.Empty;
-                    burnEsptool(workdir, pythonPath, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALRORA_MINI_COMMON.bin"), board, com, baudrate, isEraseFlash, isBurn, flashmode, flashfrequency, flashsize, bins2, keywordError, keywordSuccess, logbasepath, ref debuglog, maxRetryCount);
+                    burnEsptool(workdir, pythonPath, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALRORA_MINI_COMMON.bin"), chip, com, baudrate, isEraseFlash, isBurn, flashmode, flashfrequency, flashsize, bins, keywordError, keywordSuccess, logbasepath, ref debuglog, maxRetryCount);
 
                     lock (conns)
                         conns.RemoveAll((i) => { return i.Equals(com); });
@@ -450,28 +450,28 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     if (count > maxRetryCount)
                         return false;
 
-                    var mode1 = "尝试";
-                    var _begintime = DateTime.Now;
+                    var seconds = "尝试";
+                    var beginTime = DateTime.Now;
 
-                    var x = "[第" + count.ToString() + "次尝试] " + com + " - " + mode;
-                    Logger.Add(x);
-                    this.BeginInvoke(new dlg_addLog(addLog), x);
+                    var message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode;
+                    Logger.Add(message);
+                    this.BeginInvoke(new dlg_addLog(addLog), message);
 
                     if (runCommand(workdir, python, arguments, keywordError, keywordSuccess, ref debugmessage, ref debuglogmessage)) {
                         loop = false;
 
-                        mode1 = Math.Round((DateTime.Now - _begintime).TotalSeconds).ToString();
+                        seconds = Math.Round((DateTime.Now - beginTime).TotalSeconds).ToString();
 
-                        x = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 成功 (" + mode1 + " 秒)";
-                        Logger.Add(x);
-                        this.BeginInvoke(new dlg_addLog(addLog), x);
+                        message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 成功 (" + seconds + " 秒)";
+                        Logger.Add(message);
+                        this.BeginInvoke(new dlg_addLog(addLog), message);
                     }
                     else {
-                        mode1 = Math.Round((DateTime.Now - _begintime).TotalSeconds).ToString();
+                        seconds = Math.Round((DateTime.Now - beginTime).TotalSeconds).ToString();
 
-                        x = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 失败 (" + mode1 + " 秒)\n" + debuglogmessage;
-                        Logger.Add(x);
-                        this.BeginInvoke(new dlg_addLog(addLog), x);
+                        message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 失败 (" + seconds + " 秒)\n" + debuglogmessage;
+                        Logger.Add(message);
+                        this.BeginInvoke(new dlg_addLog(addLog), message);
                     }
 
                     Logger.Add(debugmessage);
@@ -504,28 +504,28 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     if (count > maxRetryCount)
                         return false;
 
-                    var mode1 = "尝试";
-                    var _begintime = DateTime.Now;
+                    var seconds = "尝试";
+                    var beginTime = DateTime.Now;
 
-                    var x = "[第" + count.ToString() + "次尝试] " + com + " - " + mode;
-                    Logger.Add(x);
-                    this.BeginInvoke(new dlg_addLog(addLog), x);
+                    var message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode;
+                    Logger.Add(message);
+                    this.BeginInvoke(new dlg_addLog(addLog), message);
 
                     if (runCommand(workdir, python, arguments, keywordError, keywordSuccess, ref debugmessage, ref debuglogmessage)) {
                         loop = false;
 
-                        mode1 = Math.Round((DateTime.Now - _begintime).TotalSeconds).ToString();
+                        seconds = Math.Round((DateTime.Now - beginTime).TotalSeconds).ToString();
 
-                        x = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 成功 (" + mode1 + " 秒)";
-                        Logger.Add(x);
-                        this.BeginInvoke(new dlg_addLog(addLog), x);
+                        message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 成功 (" + seconds + " 秒)";
+                        Logger.Add(message);
+                        this.BeginInvoke(new dlg_addLog(addLog), message);
                     }
                     else {
-                        mode1 = Math.Round((DateTime.Now - _begintime).TotalSeconds).ToString();
+                        seconds = Math.Round((DateTime.Now - beginTime).TotalSeconds).ToString();
 
-                        x = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 失败 (" + mode1 + " 秒)\n" + debuglogmessage;
-                        Logger.Add(x);
-                        this.BeginInvoke(new dlg_addLog(addLog), x);
+                        message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode + " - 失败 (" + seconds + " 秒)\n" + debuglogmessage;
+                        Logger.Add(message);
+                        this.BeginInvoke(new dlg_addLog(addLog), message);
                     }
 
                     Logger.Add(debugmessage);
@@ -544,10 +544,10 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
             try
             {
-                var arguments1 = string.Join(" ", arguments.ToArray());
-                output = fileName + " " + arguments1 + "\n";
+                var commandLine = string.Join(" ", arguments.ToArray());
+                output = fileName + " " + commandLine + "\n";
 
-                var processStartInfo = new ProcessStartInfo(fileName, arguments1);
+                var processStartInfo = new ProcessStartInfo(fileName, commandLine);
                 processStartInfo.WorkingDirectory = dir;
                 processStartInfo.CreateNoWindow = true;
                 processStartInfo.UseShellExecute = false;
@@ -555,17 +555,17 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 processStartInfo.RedirectStandardOutput = true;
 
                 var sb = new StringBuilder();
-                using (var process1 = Process.Start(processStartInfo)) {
-                    process1.OutputDataReceived += ((sender, args) => {
+                using (var process = Process.Start(processStartInfo)) {
+                    process.OutputDataReceived += ((sender, args) => {
                         lock (sb) sb.AppendLine(args.Data);
                     });
-                    process1.ErrorDataReceived += ((sender, args) => {
+                    process.ErrorDataReceived += ((sender, args) => {
                         lock (sb) sb.AppendLine(args.Data);
                     });
 
-                    process1.BeginOutputReadLine();
-                    process1.BeginErrorReadLine();
-                    process1.WaitForExit();
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                    process.WaitForExit();
                 }
 
                 output += sb.ToString();
@@ -583,9 +583,9 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             while (threads.Count > 0)
                 threads.Dequeue().Abort();
 
-            var x = "请求停止烧录";
-            Logger.Add(x);
-            this.BeginInvoke(new dlg_addLog(addLog), x);
+            var message = "请求停止烧录";
+            Logger.Add(message);
+            this.BeginInvoke(new dlg_addLog(addLog), message);
 
             this.BeginInvoke(new dlg_setProcessing(setProcessing), false);
         }
