@@ -43,14 +43,10 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Models
         public class Detail
         {
             int address;
-            string filename;
+            string downloadPath;
 
             public int Address { set => address = value; get => address; }
-            /// <summary>
-            /// The JSON and property name differ from the backing field, but both refer to the same
-            /// value.
-            /// </summary>
-            public string DownloadPath   { set => filename = value; get => filename; }
+            public string DownloadPath   { set => downloadPath = value; get => downloadPath; }
         }
     }
 
