@@ -312,8 +312,6 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     if (!string.IsNullOrEmpty(Regex.Match(devicename, regex).Value))
                         coms.Add(Regex.Match(devicename, regex).Value);
                 }
-
-                searcher.Dispose();
             }
 
             if (coms.Count.Equals(0))
@@ -338,7 +336,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
         private void toolStripButtonEsp32Start_Click(object sender, EventArgs e)
         {
-            var binPaths = config.Details.Select<Esp32FirmwareInfo.Detail, string>((d) => {
+            var binPaths = config.Details.Select((d) => {
                 var segments = d.DownloadPath.Split('/');
 
                 return Path.Combine(downloadPath, segments[segments.Length - 1]);
@@ -349,7 +347,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             }
 
             loadPort();
-            if (coms.Count().Equals(0)) {
+            if (coms.Count.Equals(0)) {
                 alert("请通过 USB 线连接设备");
                 return;
             }
@@ -373,7 +371,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             var flashfrequency = config.FlashFrequency;
             var flashsize = config.FlashSize;
 
-            var pendingComs = new Queue<string>(coms.ToArray());
+            var pendingComs = new Queue<string>(coms);
             var maxRetryCount = uint.Parse(ConfigurationManager.AppSettings["MaxRetryCount"].ToString());
             
             var keywordError = ConfigurationManager.AppSettings["KeywordError"].ToString();
@@ -390,7 +388,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 var t = new Thread(delegate() {
                     while (true) {
                         lock (conns) {
-                            if (conns.Count() < maxBurningLimit) {
+                            if (conns.Count < maxBurningLimit) {
                                 conns.Add(com);
                                 break;
                             }
@@ -398,8 +396,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                         Thread.Sleep(100);
                     }
 
-                    var message = "本次烧录" + com;
-                    this.BeginInvoke(new dlg_addLog(addLog), message);
+                    this.BeginInvoke(new dlg_addLog(addLog), "本次烧录" + com);
                     
                     var debuglog = string.Empty;
                     burnEsptool(workdir, pythonPath, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALRORA_MINI_COMMON.bin"), chip, com, baudrate, isEraseFlash, isBurn, flashmode, flashfrequency, flashsize, bins, keywordError, keywordSuccess, logbasepath, ref debuglog, maxRetryCount);
@@ -450,7 +447,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     if (count > maxRetryCount)
                         return false;
 
-                    var seconds = "尝试";
+                    string seconds;
                     var beginTime = DateTime.Now;
 
                     var message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode;
@@ -504,7 +501,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     if (count > maxRetryCount)
                         return false;
 
-                    var seconds = "尝试";
+                    string seconds;
                     var beginTime = DateTime.Now;
 
                     var message = "[第" + count.ToString() + "次尝试] " + com + " - " + mode;
@@ -540,11 +537,9 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
         public bool runCommand(string dir, string fileName, List<string> arguments, string keyword_error, 
         string keyword_success, ref string output, ref string debuglog)
         {
-            var result = false;
-
             try
             {
-                var commandLine = string.Join(" ", arguments.ToArray());
+                var commandLine = string.Join(" ", arguments);
                 output = fileName + " " + commandLine + "\n";
 
                 var processStartInfo = new ProcessStartInfo(fileName, commandLine);
@@ -575,7 +570,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             }
             catch (Exception ex) { debuglog = ex.Message; }
 
-            return result;
+            return false;
         }
 
         private void toolStripButtonEsp32Stop_Click(object sender, EventArgs e)
