@@ -551,12 +551,11 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
 
                 var sb = new StringBuilder();
                 using (var process = Process.Start(processStartInfo)) {
-                    process.OutputDataReceived += ((sender, args) => {
+                    DataReceivedEventHandler append = (sender, args) => {
                         lock (sb) sb.AppendLine(args.Data);
-                    });
-                    process.ErrorDataReceived += ((sender, args) => {
-                        lock (sb) sb.AppendLine(args.Data);
-                    });
+                    };
+                    process.OutputDataReceived += append;
+                    process.ErrorDataReceived += append;
 
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
